@@ -3,7 +3,6 @@ namespace GLight
     using System;
     using System.Drawing;
     using System.Windows.Forms;
-    using Microsoft.WindowsCE.Forms;
     using System.IO;
     using System.Xml;
     using System.Reflection;
@@ -94,13 +93,13 @@ namespace GLight
         private static int  StartupDelay   = 1;
 
         /// <summary>
-        /// This is the directory of the calling assembly's CodeBase. Both the settings file and the
+        /// This is the directory of the calling assembly's Location. Both the settings file and the
         /// helper executable are resolved against it, not against the current directory.
         /// </summary>
         private static string StartupPath
         {
             get { 
-                return Path.GetDirectoryName(Assembly.GetCallingAssembly().GetName().CodeBase);
+                return Path.GetDirectoryName(Assembly.GetCallingAssembly().Location);
             }
         }
 
@@ -585,8 +584,8 @@ namespace GLight
             {
                 frmMain.LSensor.Dispose();
                 frmMain.LSensor = null;
+                Application.Exit();
             }
-            Application.Exit();
         }
 
         private void mnuSave_Click(object sender, EventArgs e)
@@ -637,7 +636,7 @@ namespace GLight
             {
                 ProcessStartInfo info = new ProcessStartInfo();
                 info.WorkingDirectory = frmMain.StartupPath;
-                info.FileName = frmMain.StartupPath + "\\GLightRunner.exe";
+                info.FileName = Path.Combine(frmMain.StartupPath, "GLightRunner.exe");
                 info.UseShellExecute = true;
                 Process.Start(info);
             }

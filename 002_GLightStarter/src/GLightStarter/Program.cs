@@ -16,7 +16,7 @@ namespace GLightStarter
 
 		private static string StartupPath
 		{
-			get { return Path.GetDirectoryName(Assembly.GetCallingAssembly().GetName().CodeBase); }
+			get { return Path.GetDirectoryName(Assembly.GetCallingAssembly().Location); }
 		}
 
 		static void Main(string[] args)
@@ -64,7 +64,7 @@ namespace GLightStarter
 			{
 				ProcessStartInfo procStarter = new ProcessStartInfo();
 				procStarter.WorkingDirectory = StartupPath;
-				procStarter.FileName = StartupPath + "\\GLightRunner.exe";
+				procStarter.FileName = Path.Combine(StartupPath, "GLightRunner.exe");
 				procStarter.UseShellExecute = true;
 				Process.Start(procStarter);
 			}
