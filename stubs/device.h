@@ -3,14 +3,18 @@
 #include <stdio.h>
 #include <stdlib.h>
 
-static int device_read(const char *name, int missing)
+static FILE *device_open(const char *name, const char *mode)
 {
     char path[4096];
     const char *dir = getenv("DEVICE_DIR");
-    int value = missing;
-    FILE *f;
     snprintf(path, sizeof path, "%s/%s", dir ? dir : ".", name);
-    f = fopen(path, "r");
+    return fopen(path, mode);
+}
+
+static int device_read(const char *name, int missing)
+{
+    FILE *f = device_open(name, "r");
+    int value = missing;
     if (f)
     {
         if (fscanf(f, "%d", &value) != 1)
@@ -22,11 +26,7 @@ static int device_read(const char *name, int missing)
 
 static void device_write(const char *name, int value)
 {
-    char path[4096];
-    const char *dir = getenv("DEVICE_DIR");
-    FILE *f;
-    snprintf(path, sizeof path, "%s/%s", dir ? dir : ".", name);
-    f = fopen(path, "w");
+    FILE *f = device_open(name, "w");
     if (f)
     {
         fprintf(f, "%d\n", value);
