@@ -59,7 +59,7 @@ namespace GLight.Tests
         [Fact]
         public void StartOnADeviceWithANegativeLimitSaysItIsNotSupported()
         {
-            this.Set("max", -1);
+            this.Set("min", -1);
             string message = null;
             OnUiThread(() =>
             {

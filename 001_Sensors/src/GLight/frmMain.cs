@@ -150,12 +150,12 @@ namespace GLight
             {
                 doExit = true;
             }
-            // Close is called from inside the constructor, but the code below still runs
-            // afterwards.
+            // Close disposes the form, so the constructor stops there.
             if (doExit == true)
             {
                 MessageBox.Show("Your device isn't supported!");
                 this.Close();
+                return;
             }
             this.nmrUpdateInterval.Value = frmMain.UpdateInterval;
             this.nmrStartupDelay.Value = frmMain.StartupDelay;
