@@ -88,7 +88,7 @@ namespace GLight.Tests
 
                 lower.Value = -1;
                 Assert.Equal(-1, upper.Value);
-                Assert.Equal("-1,-1", between[3]);
+                Assert.Equal(new[] { "0,1", "2,50", "-1,-1", "51,80" }, new[] { between[1], between[2], between[3], between[4] });
             });
         }
 

@@ -485,10 +485,11 @@ namespace GLight
 
         /// <summary>
         /// Saves the current pair for the selected level, then pushes the change outward so
-        /// adjacent levels stay contiguous. Each lower level's upper bound becomes the next level's
-        /// lower bound minus one. Each higher level's lower bound becomes the previous level's
-        /// upper bound plus one. For example, setting level 3 to "21,50" turns level 4 "41,80" into
-        /// "51,80" and keeps level 2 at "2,20".
+        /// adjacent levels stay contiguous. Unused levels (any -1) are passed over. Each lower
+        /// level's upper bound becomes the next used level's lower bound minus one. Each higher
+        /// level's lower bound becomes the previous used level's upper bound plus one. For
+        /// example, setting level 3 to "21,50" turns level 4 "41,80" into "51,80" and keeps level
+        /// 2 at "2,20".
         /// </summary>
         private void nmrChanged()
         {
@@ -499,15 +500,17 @@ namespace GLight
             frmMain.Between[level] = Convert.ToString(this.nmrLower.Value) + "," + 
                                        Convert.ToString(this.nmrUpper.Value);
 
-            // Walking downward from the edited level. Each step compares against the entry just
-            // above it, which has already been adjusted in this pass.
+            // Walking downward from the edited level. Each step compares against the nearest used
+            // entry above it, which up to the edited level has already been adjusted in this pass.
             for (int i = level - 1; i >= this.nmrBLLevels.Minimum; i--)
             {
                 if (frmMain.Between[i] != null && frmMain.Between[i].Length > 0 && frmMain.Between[i].Replace(",", "") != frmMain.Between[i])
                 {
                     string[] temp   = frmMain.Between[i].Split(',');
                     int tempNum     = i + 1;
-                    if (frmMain.Between[tempNum] != null && frmMain.Between[tempNum].Length > 0 && frmMain.Between[tempNum].Replace(",", "") != frmMain.Between[tempNum])
+                    while (tempNum < this.nmrBLLevels.Maximum && frmMain.Between[tempNum] != null && frmMain.Between[tempNum].Replace("-1", "") != frmMain.Between[tempNum])
+                        tempNum++;
+                    if (frmMain.Between[tempNum] != null && frmMain.Between[tempNum].Length > 0 && frmMain.Between[tempNum].Replace(",", "") != frmMain.Between[tempNum] && frmMain.Between[tempNum].Replace("-1", "") == frmMain.Between[tempNum])
                     {
                         string[] temp2 = frmMain.Between[tempNum].Split(',');
 
@@ -537,14 +540,16 @@ namespace GLight
                 }
             }
 
-            // The same walk runs upward, each level following the one below it.
+            // The same walk runs upward, each level following the nearest used one below it.
             for (int i = level + 1; i <= this.nmrBLLevels.Maximum; i++)
             {
                 if (frmMain.Between[i] != null && frmMain.Between[i].Length > 0 && frmMain.Between[i].Replace(",", "") != frmMain.Between[i])
                 {
                     string[] temp   = frmMain.Between[i].Split(',');
                     int tempNum     = i - 1;
-                    if (frmMain.Between[tempNum] != null && frmMain.Between[tempNum].Length > 0 && frmMain.Between[tempNum].Replace(",", "") != frmMain.Between[tempNum])
+                    while (tempNum > this.nmrBLLevels.Minimum && frmMain.Between[tempNum] != null && frmMain.Between[tempNum].Replace("-1", "") != frmMain.Between[tempNum])
+                        tempNum--;
+                    if (frmMain.Between[tempNum] != null && frmMain.Between[tempNum].Length > 0 && frmMain.Between[tempNum].Replace(",", "") != frmMain.Between[tempNum] && frmMain.Between[tempNum].Replace("-1", "") == frmMain.Between[tempNum])
                     {
                         string[] temp2 = frmMain.Between[tempNum].Split(',');
 
