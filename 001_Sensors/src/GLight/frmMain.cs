@@ -296,59 +296,65 @@ namespace GLight
                 XmlTextReader xml = new XmlTextReader(frmMain.StartupPath + "\\settings.xml");
                 // Clearing XmlResolver stops the reader from resolving external resources.
                 xml.XmlResolver = null;
-                while (xml.Read() == true)
+                try
                 {
-                    if (xml.Name == "Values")
+                    while (xml.Read() == true)
                     {
-                        // Every existing entry is wiped before the file's list is applied. Levels
-                        // not present in the file become empty, which means skipped. The list is
-                        // '|'-separated and ends with '|', so the final empty piece is ignored.
-                        // More than 11 pieces would overflow Between.
-                        string s        = xml.ReadString();
-                        string[] sReplace = s.Split('|');
-                        for (int i = 0; i < frmMain.Between.Length; i++)
-                            frmMain.Between[i]  = "";
-                        for (int i = 0; i < sReplace.Length; i++)
+                        if (xml.Name == "Values")
                         {
-                            if (sReplace[i] != null && sReplace[i].Length > 0)
-                                frmMain.Between[i]  = sReplace[i];
+                            // Every existing entry is wiped before the file's list is applied. Levels
+                            // not present in the file become empty, which means skipped. The list is
+                            // '|'-separated and ends with '|', so the final empty piece is ignored.
+                            // More than 11 pieces would overflow Between.
+                            string s        = xml.ReadString();
+                            string[] sReplace = s.Split('|');
+                            for (int i = 0; i < frmMain.Between.Length; i++)
+                                frmMain.Between[i]  = "";
+                            for (int i = 0; i < sReplace.Length; i++)
+                            {
+                                if (sReplace[i] != null && sReplace[i].Length > 0)
+                                    frmMain.Between[i]  = sReplace[i];
+                            }
                         }
-                    }
 
-                    if (xml.Name == "UpdateInterval")
-                        frmMain.UpdateInterval = Convert.ToInt32(xml.ReadString());
-                    if (xml.Name == "Enabled")
-                        frmMain.isEnabled = Convert.ToBoolean(xml.ReadString());
-                    if (xml.Name == "StartupDelay")
-                        frmMain.StartupDelay = Convert.ToInt32(xml.ReadString());
-                    if (xml.Name == "Debug")
-                        frmMain.DebugIt = Convert.ToBoolean(xml.ReadString());
-                    if (xml.Name == "ExceptionNames")
-                    {
-                        string e = xml.ReadString();
-                        string[] exs = e.Split('|');
-                        // The array is sized from the split, so the trailing empty piece leaves a
-                        // null slot at the end. Readers check for null and empty.
-                        frmMain.ExceptionNames = new string[exs.Length];
-                        for (int i = 0; i < exs.Length; i++)
+                        if (xml.Name == "UpdateInterval")
+                            frmMain.UpdateInterval = Convert.ToInt32(xml.ReadString());
+                        if (xml.Name == "Enabled")
+                            frmMain.isEnabled = Convert.ToBoolean(xml.ReadString());
+                        if (xml.Name == "StartupDelay")
+                            frmMain.StartupDelay = Convert.ToInt32(xml.ReadString());
+                        if (xml.Name == "Debug")
+                            frmMain.DebugIt = Convert.ToBoolean(xml.ReadString());
+                        if (xml.Name == "ExceptionNames")
                         {
-                            if (exs[i] != null && exs[i].Length > 0)
-                                frmMain.ExceptionNames[i] = exs[i];
+                            string e = xml.ReadString();
+                            string[] exs = e.Split('|');
+                            // The array is sized from the split, so the trailing empty piece leaves a
+                            // null slot at the end. Readers check for null and empty.
+                            frmMain.ExceptionNames = new string[exs.Length];
+                            for (int i = 0; i < exs.Length; i++)
+                            {
+                                if (exs[i] != null && exs[i].Length > 0)
+                                    frmMain.ExceptionNames[i] = exs[i];
+                            }
                         }
-                    }
-                    if (xml.Name == "ExceptionLevels")
-                    {
-                        string e         = xml.ReadString();
-                        string[] lvls = e.Split('|');
-                        frmMain.ExceptionLevels = new string[lvls.Length];
-                        for (int i = 0; i < lvls.Length; i++)
+                        if (xml.Name == "ExceptionLevels")
                         {
-                            if (lvls[i] != null && lvls[i].Length > 0)
-                                frmMain.ExceptionLevels[i] = lvls[i];
+                            string e         = xml.ReadString();
+                            string[] lvls = e.Split('|');
+                            frmMain.ExceptionLevels = new string[lvls.Length];
+                            for (int i = 0; i < lvls.Length; i++)
+                            {
+                                if (lvls[i] != null && lvls[i].Length > 0)
+                                    frmMain.ExceptionLevels[i] = lvls[i];
+                            }
                         }
                     }
                 }
-                xml.Close();
+                finally
+                {
+                    xml.Close();
+                }
             }
         }
 

@@ -92,20 +92,26 @@ namespace GLightRunner
             {
                 XmlTextReader xml = new XmlTextReader(frmRunner.StartupPath + "\\settings.xml");
                 xml.XmlResolver = null;
-                while (xml.Read() == true)
+                try
                 {
-                    if (xml.Name == "Values")
-                        frmRunner.Between = xml.ReadString().Split('|');
-                    if (xml.Name == "UpdateInterval")
-                        frmRunner.UpdateInterval = Convert.ToInt32(xml.ReadString());
-                    if (xml.Name == "Enabled")
-                        frmRunner.isEnabled = Convert.ToBoolean(xml.ReadString());
-                    if (xml.Name == "ExceptionNames")
-                        frmRunner.ExceptionNames = xml.ReadString().Split('|');
-                    if (xml.Name == "ExceptionLevels")
-                        frmRunner.ExceptionLevels = xml.ReadString().Split('|');
+                    while (xml.Read() == true)
+                    {
+                        if (xml.Name == "Values")
+                            frmRunner.Between = xml.ReadString().Split('|');
+                        if (xml.Name == "UpdateInterval")
+                            frmRunner.UpdateInterval = Convert.ToInt32(xml.ReadString());
+                        if (xml.Name == "Enabled")
+                            frmRunner.isEnabled = Convert.ToBoolean(xml.ReadString());
+                        if (xml.Name == "ExceptionNames")
+                            frmRunner.ExceptionNames = xml.ReadString().Split('|');
+                        if (xml.Name == "ExceptionLevels")
+                            frmRunner.ExceptionLevels = xml.ReadString().Split('|');
+                    }
                 }
-                xml.Close();
+                finally
+                {
+                    xml.Close();
+                }
             }
         }
 
