@@ -9,14 +9,15 @@ namespace GLight.Tests
         [Fact]
         public void StarterWaitsTheStartupDelayThenStartsTheHelperUnlessItsWindowExists()
         {
+            // Written before the first helper starts, which reads it as it starts.
+            WriteSettings("<StartupDelay>3</StartupDelay>");
             Stopwatch watch = Stopwatch.StartNew();
             using (Process starter = Start("GLightStarter.exe"))
                 Assert.True(starter.WaitForExit(10000));
-            Assert.InRange(watch.ElapsedMilliseconds, 1000, 9000);
+            Assert.InRange(watch.ElapsedMilliseconds, 3000, 9000);
             List<int> runners = Runners(1);
             Assert.Single(runners);
 
-            WriteSettings("<StartupDelay>3</StartupDelay>");
             watch.Restart();
             using (Process starter = Start("GLightStarter.exe"))
                 Assert.True(starter.WaitForExit(10000));
