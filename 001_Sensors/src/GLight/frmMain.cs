@@ -473,7 +473,7 @@ namespace GLight
         /// A zero result means the call failed. Both a failure and an Unknown line status count as
         /// running on battery.
         /// </summary>
-        private static bool IsACDC()
+        public static bool IsACDC()
         {
             PowerStatus status = new PowerStatus();
 

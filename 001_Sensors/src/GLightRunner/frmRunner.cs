@@ -39,9 +39,6 @@ namespace GLightRunner
         [DllImport("HTCUtil.dll")]
         private static extern int HTCUtilGetBacklightMaxBrightness(ref int pValue);
 
-        [DllImport("coredll.dll", EntryPoint = "GetSystemPowerStatusEx2", SetLastError = true)]
-        private static extern int GetSystemPowerStatus(ref frmMain.PowerStatus powerStatus, int length, bool update);
-
         [DllImport("coredll.dll", SetLastError = true)]
         private static extern IntPtr GetForegroundWindow();
 
@@ -141,7 +138,7 @@ namespace GLightRunner
                         level = i;
                 }
             }
-            bool isAC = frmRunner.IsACDC();
+            bool isAC = frmMain.IsACDC();
             if (level == -1)
             {
                 if (isAC == true)
@@ -205,15 +202,6 @@ namespace GLightRunner
                     return frmRunner.ExceptionLevels[i];
             }
             return null;
-        }
-
-        /// <summary>
-        /// The rule of frmMain: only an AC line reported Online counts as mains.
-        /// </summary>
-        private static bool IsACDC()
-        {
-            frmMain.PowerStatus status = new frmMain.PowerStatus();
-            return GetSystemPowerStatus(ref status, Marshal.SizeOf(status), true) != 0 && status.ACLineStatus == frmMain.ACLineStatus.Online;
         }
     }
 }
