@@ -99,7 +99,6 @@ namespace GLight
             Sensors.HTCLightSensor MySensor = new Sensors.HTCLightSensor();
             double Lumen = MySensor.GetLumens();
             MySensor.Dispose();
-            MySensor = null;
             this.lblCurLS.Text = Lumen.ToString("0.00");
 
             // The device keeps separate brightness levels for mains and battery, so read the one

@@ -129,20 +129,20 @@ namespace GLight
             try
             {
                 frmMain.LSensor    = new Sensors.HTCLightSensor();
-                int minBrightLevel = -1;
-                HTCUtilGetBacklightMinBrightness(ref minBrightLevel);
+                int brightLevel    = -1;
+                HTCUtilGetBacklightMinBrightness(ref brightLevel);
                 // A negative result from the device query, or any exception, marks the device as
                 // unsupported.
-                if (minBrightLevel > -1)
-                    this.nmrBLLevels.Minimum = minBrightLevel;
+                if (brightLevel > -1)
+                    this.nmrBLLevels.Minimum = brightLevel;
                 else
                     doExit = true;
 
-                minBrightLevel = -1;
-                HTCUtilGetBacklightMaxBrightness(ref minBrightLevel);
+                brightLevel = -1;
+                HTCUtilGetBacklightMaxBrightness(ref brightLevel);
                                
-                if (minBrightLevel > -1)
-                    this.nmrBLLevels.Maximum = minBrightLevel;
+                if (brightLevel > -1)
+                    this.nmrBLLevels.Maximum = brightLevel;
                 else
                     doExit = true;
             }
@@ -171,7 +171,7 @@ namespace GLight
                 // ExceptionNames, or the index fails.
                 if (frmMain.ExceptionNames[i] != null && frmMain.ExceptionNames[i].Length > 0)
                 {
-                    string[] itemString = new string[2] { frmMain.ExceptionNames[i], Convert.ToString(frmMain.ExceptionLevels[i]) };
+                    string[] itemString = new string[2] { frmMain.ExceptionNames[i], frmMain.ExceptionLevels[i] };
                     ListViewItem item   = new ListViewItem(itemString);
                     this.lstExceptions.Items.Add(item);
                 }
@@ -306,14 +306,13 @@ namespace GLight
                             // not present in the file become empty, which means skipped. The list is
                             // '|'-separated and ends with '|', so the final empty piece is ignored.
                             // More than 11 pieces would overflow Between.
-                            string s        = xml.ReadString();
-                            string[] sReplace = s.Split('|');
+                            string[] values = xml.ReadString().Split('|');
                             for (int i = 0; i < frmMain.Between.Length; i++)
                                 frmMain.Between[i]  = "";
-                            for (int i = 0; i < sReplace.Length; i++)
+                            for (int i = 0; i < values.Length; i++)
                             {
-                                if (sReplace[i] != null && sReplace[i].Length > 0)
-                                    frmMain.Between[i]  = sReplace[i];
+                                if (values[i] != null && values[i].Length > 0)
+                                    frmMain.Between[i]  = values[i];
                             }
                         }
 
@@ -327,8 +326,7 @@ namespace GLight
                             frmMain.DebugIt = Convert.ToBoolean(xml.ReadString());
                         if (xml.Name == "ExceptionNames")
                         {
-                            string e = xml.ReadString();
-                            string[] exs = e.Split('|');
+                            string[] exs = xml.ReadString().Split('|');
                             // The array is sized from the split, so the trailing empty piece leaves a
                             // null slot at the end. Readers check for null and empty.
                             frmMain.ExceptionNames = new string[exs.Length];
@@ -340,8 +338,7 @@ namespace GLight
                         }
                         if (xml.Name == "ExceptionLevels")
                         {
-                            string e         = xml.ReadString();
-                            string[] lvls = e.Split('|');
+                            string[] lvls = xml.ReadString().Split('|');
                             frmMain.ExceptionLevels = new string[lvls.Length];
                             for (int i = 0; i < lvls.Length; i++)
                             {
@@ -375,23 +372,23 @@ namespace GLight
             xml.WriteElementString("UpdateInterval", Convert.ToString(frmMain.UpdateInterval));
             xml.WriteElementString("StartupDelay", Convert.ToString(frmMain.StartupDelay));
             xml.WriteElementString("Debug", Convert.ToString(frmMain.DebugIt));
-            string replace = "";
+            string list = "";
             for (int i = 0; i < frmMain.ExceptionNames.Length; i++)
             {
                 if (frmMain.ExceptionNames[i] != null && frmMain.ExceptionNames[i].Length > 0)
-                    replace += frmMain.ExceptionNames[i] + "|";
+                    list += frmMain.ExceptionNames[i] + "|";
             }
-            xml.WriteElementString("ExceptionNames", replace);
-            replace = "";           
+            xml.WriteElementString("ExceptionNames", list);
+            list = "";           
             for (int i = 0; i < frmMain.ExceptionLevels.Length; i++)
             {
                 // The loop tests the name, not the level. A level is written only when its paired
                 // name is written, so the two lists stay aligned.
                 if (frmMain.ExceptionNames[i] != null && frmMain.ExceptionNames[i].Length > 0)
-                    replace += frmMain.ExceptionLevels[i] + "|";
+                    list += frmMain.ExceptionLevels[i] + "|";
             }
-            xml.WriteElementString("ExceptionLevels", replace);
-            replace = "";
+            xml.WriteElementString("ExceptionLevels", list);
+            list = "";
             for (int i = 0; i < frmMain.Between.Length; i++)
             {
                 if (frmMain.Between[i] != null && frmMain.Between[i].Length > 0)
@@ -400,10 +397,10 @@ namespace GLight
                     // saved as "-1,-1", meaning the level is unused.
                     if (frmMain.Between[i].Replace("-1", "") != frmMain.Between[i])
                         frmMain.Between[i] = "-1,-1";
-                    replace += frmMain.Between[i] + "|";
+                    list += frmMain.Between[i] + "|";
                 }
             }
-            xml.WriteElementString("Values", Convert.ToString(replace));
+            xml.WriteElementString("Values", list);
             
             xml.WriteEndElement();
             xml.Close();
@@ -416,13 +413,13 @@ namespace GLight
         {
             if (frmMain.LSensor != null)
             {
-                double count = 0;
+                double lumens = 0;
                 // Six sensor reads are averaged to smooth the display. For example, readings
                 // 10,12,11,9,10,14 give 66/6, shown as "11.00".
                 for (int i = 1; i <= 6; i++)
-                    count += frmMain.LSensor.GetLumens();
-                count        = count / 6;
-                this.lblCurLS.Text = count.ToString("0.00");
+                    lumens += frmMain.LSensor.GetLumens();
+                lumens       = lumens / 6;
+                this.lblCurLS.Text = lumens.ToString("0.00");
             }
             int level   = 0;
             // The device keeps separate brightness levels for AC and battery, so the level shown
@@ -512,22 +509,21 @@ namespace GLight
             {
                 if (frmMain.Between[i] != null && frmMain.Between[i].Length > 0 && frmMain.Between[i].Replace(",", "") != frmMain.Between[i])
                 {
-                    string[] temp   = frmMain.Between[i].Split(',');
-                    int tempNum     = i + 1;
-                    while (tempNum < this.nmrBLLevels.Maximum && frmMain.Between[tempNum] != null && frmMain.Between[tempNum].Replace("-1", "") != frmMain.Between[tempNum])
-                        tempNum++;
-                    if (frmMain.Between[tempNum] != null && frmMain.Between[tempNum].Length > 0 && frmMain.Between[tempNum].Replace(",", "") != frmMain.Between[tempNum] && frmMain.Between[tempNum].Replace("-1", "") == frmMain.Between[tempNum])
+                    string[] bounds = frmMain.Between[i].Split(',');
+                    int neighbour   = i + 1;
+                    while (neighbour < this.nmrBLLevels.Maximum && frmMain.Between[neighbour] != null && frmMain.Between[neighbour].Replace("-1", "") != frmMain.Between[neighbour])
+                        neighbour++;
+                    if (frmMain.Between[neighbour] != null && frmMain.Between[neighbour].Length > 0 && frmMain.Between[neighbour].Replace(",", "") != frmMain.Between[neighbour] && frmMain.Between[neighbour].Replace("-1", "") == frmMain.Between[neighbour])
                     {
-                        string[] temp2 = frmMain.Between[tempNum].Split(',');
+                        string[] neighbourBounds = frmMain.Between[neighbour].Split(',');
 
-                        int upper      = Convert.ToInt32(temp[1]);
-                        int lower      = Convert.ToInt32(temp[0]);
+                        int upper      = Convert.ToInt32(bounds[1]);
+                        int lower      = Convert.ToInt32(bounds[0]);
 
-                        int uBTemp     = Convert.ToInt32(temp2[1]);
-                        int lBTemp     = Convert.ToInt32(temp2[0]);
+                        int neighbourLower = Convert.ToInt32(neighbourBounds[0]);
 
-                        if (upper != (lBTemp - 1))
-                            upper = (lBTemp - 1);
+                        if (upper != (neighbourLower - 1))
+                            upper = (neighbourLower - 1);
 
                         // A range whose bounds collide is kept at least one unit wide. If either
                         // bound is -1, the whole level becomes unused.
@@ -551,22 +547,21 @@ namespace GLight
             {
                 if (frmMain.Between[i] != null && frmMain.Between[i].Length > 0 && frmMain.Between[i].Replace(",", "") != frmMain.Between[i])
                 {
-                    string[] temp   = frmMain.Between[i].Split(',');
-                    int tempNum     = i - 1;
-                    while (tempNum > this.nmrBLLevels.Minimum && frmMain.Between[tempNum] != null && frmMain.Between[tempNum].Replace("-1", "") != frmMain.Between[tempNum])
-                        tempNum--;
-                    if (frmMain.Between[tempNum] != null && frmMain.Between[tempNum].Length > 0 && frmMain.Between[tempNum].Replace(",", "") != frmMain.Between[tempNum] && frmMain.Between[tempNum].Replace("-1", "") == frmMain.Between[tempNum])
+                    string[] bounds = frmMain.Between[i].Split(',');
+                    int neighbour   = i - 1;
+                    while (neighbour > this.nmrBLLevels.Minimum && frmMain.Between[neighbour] != null && frmMain.Between[neighbour].Replace("-1", "") != frmMain.Between[neighbour])
+                        neighbour--;
+                    if (frmMain.Between[neighbour] != null && frmMain.Between[neighbour].Length > 0 && frmMain.Between[neighbour].Replace(",", "") != frmMain.Between[neighbour] && frmMain.Between[neighbour].Replace("-1", "") == frmMain.Between[neighbour])
                     {
-                        string[] temp2 = frmMain.Between[tempNum].Split(',');
+                        string[] neighbourBounds = frmMain.Between[neighbour].Split(',');
 
-                        int upper      = Convert.ToInt32(temp[1]);
-                        int lower      = Convert.ToInt32(temp[0]);
+                        int upper      = Convert.ToInt32(bounds[1]);
+                        int lower      = Convert.ToInt32(bounds[0]);
 
-                        int uBTemp     = Convert.ToInt32(temp2[1]);
-                        int lBTemp     = Convert.ToInt32(temp2[0]);
+                        int neighbourUpper = Convert.ToInt32(neighbourBounds[1]);
 
-                        if (lower != (uBTemp + 1))
-                            lower = (uBTemp + 1);
+                        if (lower != (neighbourUpper + 1))
+                            lower = (neighbourUpper + 1);
 
                         if (lower != -1 && upper != -1)
                         {
@@ -641,8 +636,7 @@ namespace GLight
 
         private void StartRunner()
         {
-            IntPtr handle = IntPtr.Zero;
-            handle = FindWindow(IntPtr.Zero, "G-Light Runner");
+            IntPtr handle = FindWindow(IntPtr.Zero, "G-Light Runner");
             if (handle == IntPtr.Zero)
             {
                 ProcessStartInfo info = new ProcessStartInfo();

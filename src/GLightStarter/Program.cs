@@ -54,13 +54,11 @@ namespace GLightStarter
 		{
 			Thread.Sleep(0);
 			Thread.Sleep(TimeOut);
-			IntPtr o = IntPtr.Zero;
-
-			o = FindWindow(IntPtr.Zero, "G-Light Runner");
+			IntPtr window = FindWindow(IntPtr.Zero, "G-Light Runner");
 
 			// The runner is started only when no window with that exact title exists, which avoids
 			// a second instance.
-			if (o == IntPtr.Zero)
+			if (window == IntPtr.Zero)
 			{
 				ProcessStartInfo procStarter = new ProcessStartInfo();
 				procStarter.WorkingDirectory = StartupPath;
